@@ -38,10 +38,9 @@ namespace UninstallPreviousHTM
                             {
                                 if (IsOlderVersion(subKey.GetValue("DisplayVersion").ToString().Trim()))
                                 {
-                                    // Quotes are stripped so a quoted path with spaces can be
-                                    // passed to Process.Start as the file name; a command line
-                                    // with arguments after the path would not start this way.
-                                    uninstallPath = subKey.GetValue("UninstallString").ToString().Replace("\"", "");
+                                    // The whole command line: a file name, quoted when it has
+                                    // spaces, and any arguments after it.
+                                    uninstallPath = subKey.GetValue("UninstallString").ToString();
                                     // Stops at the first older match; any further matching entries
                                     // in this hive are not removed.
                                     break;
@@ -75,7 +74,7 @@ namespace UninstallPreviousHTM
                                     {
                                         if (IsOlderVersion(subKey.GetValue("DisplayVersion").ToString().Trim()))
                                         {
-                                            uninstallPath = subKey.GetValue("UninstallString").ToString().Replace("\"", "");
+                                            uninstallPath = subKey.GetValue("UninstallString").ToString();
                                             break;
                                         }
                                     }
@@ -89,20 +88,27 @@ namespace UninstallPreviousHTM
 
             // Logged even when nothing was found, in which case the message ends with an empty
             // path.
-            System.Diagnostics.EventLog.WriteEntry("Draviria Remote Ops Monitor Agent Installer", "Started process to uninstall old Draviria Remote Ops Monitor Agent: " + uninstallPath, EventLogEntryType.Information);
+            System.Diagnostics.EventLog.WriteEntry("Draviria Remote Ops Monitor Agent Installer", "Started process to uninstall old Draviria Remote Ops Monitor Agent: " + uninstallPath.Replace("\"", ""), EventLogEntryType.Information);
 
             if (uninstallPath != string.Empty)
             {
                 try
                 {
-                    using (Process p = Process.Start(uninstallPath))
+                    // The file name ends at its closing quote, or unquoted at the first space;
+                    // the rest of the command line is passed as its arguments.
+                    int end = uninstallPath.StartsWith("\"") ? uninstallPath.IndexOf('"', 1) + 1 : uninstallPath.IndexOf(' ');
+                    if (end <= 0)
+                        end = uninstallPath.Length;
+                    using (Process p = Process.Start(uninstallPath.Substring(0, end).Replace("\"", ""), uninstallPath.Substring(end).Trim()))
                     {
                         p.WaitForExit();
                     }
                 }
-                catch
+                catch (Exception e)
                 {
-
+                    Console.WriteLine("Could not start the uninstaller: " + e.Message);
+                    Environment.ExitCode = 1;
+                    return;
                 }
 
                 Console.WriteLine("Pausing for 180 seconds to ensure uninstall occurred properly...");

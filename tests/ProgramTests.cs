@@ -28,18 +28,18 @@ namespace UninstallPreviousHTM.Tests
             Registry.LocalMachine.DeleteSubKeyTree(Wow, false);
         }
 
-        // Registers an entry whose uninstaller, quoted, is a script that writes <name>.ran.
-        static string Seed(string key, string name, string displayName, string version)
+        // Registers an entry whose uninstaller, quoted, is a script that writes its arguments to <name>.ran.
+        static string Seed(string key, string name, string displayName, string version, string arguments = "")
         {
             string script = Path.Combine(root, "Program Files", name + ".sh");
-            File.WriteAllText(script, "#!/bin/sh\ntouch '" + Path.Combine(root, name + ".ran") + "'\n");
+            File.WriteAllText(script, "#!/bin/sh\necho \"$@\" > '" + Path.Combine(root, name + ".ran") + "'\n");
             Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
             using (RegistryKey entry = Registry.LocalMachine.CreateSubKey(key + "\\" + name))
             {
                 if (displayName != null)
                     entry.SetValue("DisplayName", displayName);
                 entry.SetValue("DisplayVersion", version);
-                entry.SetValue("UninstallString", "\"" + script + "\"");
+                entry.SetValue("UninstallString", "\"" + script + "\"" + arguments);
             }
             return script;
         }
@@ -60,7 +60,7 @@ namespace UninstallPreviousHTM.Tests
         [Fact]
         public void NativeViewOldAgentIsUninstalled()
         {
-            string old = Seed(Native, "native-old", Agent, "8.6.2.0");
+            string old = Seed(Native, "native-old", Agent, "8.6.2.0", " /S /norestart");
             Seed(Native, "native-current", Agent, "8.7.0.0");
             Seed(Native, "other", "Other Product", "1.0.0.0");
             Seed(Native, "noname", null, "1.0");
@@ -68,11 +68,11 @@ namespace UninstallPreviousHTM.Tests
 
             EventLogEntry entry = Run();
 
-            Assert.True(Ran("native-old"));
+            Assert.Equal("/S /norestart\n", File.ReadAllText(Path.Combine(root, "native-old.ran")));
             Assert.False(Ran("native-current") || Ran("other") || Ran("noname") || Ran("wow-old"));
             Assert.Equal(Agent + " Installer", entry.Source);
             Assert.Equal(EventLogEntryType.Information, entry.EntryType);
-            Assert.EndsWith(": " + old, entry.Message);
+            Assert.EndsWith(": " + old + " /S /norestart", entry.Message);
         }
 
         [Fact]
