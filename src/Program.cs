@@ -34,7 +34,7 @@ namespace UninstallPreviousHTM
 
                         if (displayName != null)
                         {
-                            if (displayName.ToString().Trim() == "Draviria Remote Ops Monitor Agent" || displayName .ToString().Trim() == "Hi-Track Monitor")
+                            if (displayName.ToString().Trim() == "Draviria Remote Ops Monitor Agent" || displayName.ToString().Trim() == "Hi-Track Monitor")
                             {
                                 if (IsOlderVersion(subKey.GetValue("DisplayVersion").ToString().Trim()))
                                 {
@@ -88,7 +88,7 @@ namespace UninstallPreviousHTM
 
             // Logged even when nothing was found, in which case the message ends with an empty
             // path.
-            System.Diagnostics.EventLog.WriteEntry("Draviria Remote Ops Monitor Agent Installer", "Started process to uninstall old Draviria Remote Ops Monitor Agent: " + uninstallPath.Replace("\"", ""), EventLogEntryType.Information);
+            EventLog.WriteEntry("Draviria Remote Ops Monitor Agent Installer", "Started process to uninstall old Draviria Remote Ops Monitor Agent: " + uninstallPath.Replace("\"", ""), EventLogEntryType.Information);
 
             if (uninstallPath != string.Empty)
             {
